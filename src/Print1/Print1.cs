@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
-using Common;
 using StaffPrint;
 
 namespace Print1
@@ -610,7 +609,7 @@ namespace Print1
 		#region data
 		protected int colSpan_ = 1;
 		protected int rowSpan_ = 1;
-		private Table.z row_ = null;
+		private Table.TableRow row_ = null;
 		private Table.Column col_ = null;
 		protected Table table_ = null;
 		protected float width_ = 0f;

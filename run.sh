@@ -1,0 +1,38 @@
+#!/bin/bash
+# Installs what is missing (Debian packages), builds everything, then:
+#   ./run.sh test                               runs all tests
+#   ./run.sh example LIB OUT.png [--preview]    LIB: print1, staffprint, staffreport, reptable
+set -e
+cd "$(dirname "$0")"
+SUDO=$([ "$(id -u)" = 0 ] || echo sudo)
+
+install() {
+    local missing=""
+    for p in "$@"; do dpkg -s "$p" >/dev/null 2>&1 || missing="$missing $p"; done
+    if [ -n "$missing" ]; then
+        $SUDO apt-get update -qq
+        DEBIAN_FRONTEND=noninteractive $SUDO apt-get install -y -qq $missing >/dev/null
+    fi
+}
+
+printer() {
+    # Print1's preview needs a printer: cups with a PDF printer
+    install cups cups-pdf
+    pgrep -x cupsd >/dev/null || $SUDO cupsd
+    lpstat -p PDF >/dev/null 2>&1 || { $SUDO lpadmin -p PDF -v cups-pdf:/ -E -m lsb/usr/cups-pdf/CUPS-PDF_opt.ppd && $SUDO lpadmin -d PDF; }
+}
+
+install mono-devel libmono-system-windows-forms4.0-cil xvfb xauth
+dotnet build Billing.slnx -nologo -v q -clp:ErrorsOnly
+
+case "$1" in
+    test)
+        runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
+        xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none
+        ;;
+    example)
+        shift
+        if [ "$3" = --preview ]; then printer; fi
+        $([ "$3" = --preview ] && [ -z "$DISPLAY" ] && echo xvfb-run -a) mono examples/bin/Debug/net48/Examples.exe "$@"
+        ;;
+esac
