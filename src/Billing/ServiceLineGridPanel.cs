@@ -11,24 +11,14 @@ using System.Windows.Forms;
 using Billing.MMIS.NodeRobot;
 using CMN; 
 using Common;
-using TELBELIA.Common;
 using Utils;
 using Utils.Dialog;
-using ICD10Http;
-using TELBELIA.DomainModel.Report;
-using TELBELIA.DomainModel.Common;
-using TELBELIA.DomainModel.Infrastructure;
 using TELBELIA.DomainModel.Billing;
 using DBMapper;
 using Claims835;
-using TELBELIA.Persistence.Reports;
-using DTime = global::DTime;
-using Common.Edi.X12.HL7.Base.Datatype;
-using TELBELIA.ExecutionReport;
 using TELBELIA.Persistence.Billing;
 using TELBELIA.Persistence.Common;
 using TELBELIA.Persistence.Infrastructure;
-using TELBELIA.Report;
 using TELBELIA.Robots.Eligibility;
 
 namespace Billing
