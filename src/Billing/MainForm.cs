@@ -171,6 +171,7 @@ namespace Billing
 
             Controls.Add(tabs);
             Text = "Billing";
+            ClientSize = new System.Drawing.Size(1400, 850);
             WindowState = FormWindowState.Maximized;
         }
     }
