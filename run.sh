@@ -34,14 +34,14 @@ database() {
     PGPASSWORD=billing psql -q -h localhost -U billing -d billing -v ON_ERROR_STOP=1 -f src/Billing/schema.sql
 }
 
-install mono-devel libmono-system-windows-forms4.0-cil xvfb xauth
+install mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdg-utils
 dotnet build Billing.slnx -nologo -v q -clp:ErrorsOnly
 
 case "$1" in
     test)
         database
         runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
-        xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none
+        BROWSER=true xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none
         ;;
     example)
         shift

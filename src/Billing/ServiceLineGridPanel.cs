@@ -111,7 +111,7 @@ namespace Billing
 
             btnProviderFilter.Click += (object s, EventArgs e) => { cobProviderFilter.SelectedIndex = -1; FastFilter();
             };
-            btnDepartmentFilter.Click += (object s, EventArgs e) => { cobDBFilter.SelectedIndex = -1; FastFilter();};
+            btnDepartmentFilter.Click += (object s, EventArgs e) => { cobDBFilter.SelectedIndex = 0; FastFilter();};
 
             btnNameFilter.Click += (object s, EventArgs e) => teNameFilter.Clear();
             btnLabelFilter.Click += (object s, EventArgs e) => teLabelFilter.Clear();
@@ -984,7 +984,7 @@ namespace Billing
             if (string.IsNullOrWhiteSpace(folder))
                 return;
 
-            Process.Start(folder);
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? "xdg-open" : folder, Environment.OSVersion.Platform == PlatformID.Unix ? folder : "");
         }
 
         public delegate void DisplayGroupEvent(List<TELBELIA.DomainModel.Billing.ServiceLine> lines);

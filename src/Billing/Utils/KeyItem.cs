@@ -20,8 +20,8 @@ namespace Utils
         /// <summary>Opens the page in the user's browser.</summary>
         public static void OpenWebPage(string url)
         {
-            Process.Start(System.Environment.OSVersion.Platform == System.PlatformID.Unix ? "xdg-open" : url,
-                System.Environment.OSVersion.Platform == System.PlatformID.Unix ? url : "");
+            bool unix = System.Environment.OSVersion.Platform == System.PlatformID.Unix;
+            Process.Start(unix ? "xdg-open" : url, unix ? url : "");
         }
     }
 }
