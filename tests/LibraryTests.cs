@@ -2,11 +2,20 @@ using System.Drawing;
 using System.Linq;
 using Xunit;
 
-public class LibraryTests
+public class LibraryTests : System.IDisposable
 {
-    static Graphics NewGraphics()
+    readonly Bitmap bitmap_ = new Bitmap(600, 400);
+    Graphics graphics_;
+
+    Graphics NewGraphics()
     {
-        return Graphics.FromImage(new Bitmap(600, 400));
+        return graphics_ ?? (graphics_ = Graphics.FromImage(bitmap_));
+    }
+
+    public void Dispose()
+    {
+        if (graphics_ != null) graphics_.Dispose();
+        bitmap_.Dispose();
     }
     static readonly RectangleF Bounds = new RectangleF(10, 20, 500, 300);
 
