@@ -24,7 +24,11 @@ class Examples
                     t.Append("Ann Lee", "87654321", false);
                     doc.PreparePrintPages(g, bounds);
                     doc.PrintPages[0].Print(g);
-                    if (Array.IndexOf(args, "--preview") >= 0) doc.Preview();
+                    if (Array.IndexOf(args, "--preview") >= 0)
+                    {
+                        doc.Pages[0].ClearSizes(); // the layout above was measured in pixels, the printer measures in inches
+                        doc.Preview();
+                    }
                     break;
                 case "staffprint":
                     StaffPrint.Document sdoc = new StaffPrint.Document();

@@ -320,4 +320,56 @@ INSERT INTO billing_provider VALUES ('REF77','1234567890','Dr Lock');";
         Assert.Equal(20, units.Sum(u => u.Units));
         Assert.Equal(2, units.Select(u => u.Department).Distinct().Count());
     }
+
+    [Fact]
+    public void PAChecksStatusAndKeysFollowTheLinesData()
+    {
+        var d = DateTime.Today;
+        var pa = new PAItem { PA = "P1", StartDate = d.AddDays(-10), EndDate = d.AddDays(10) };
+        pa.Lines.Add(new PAItemLine { CPT = "T1019", Modifier = "U1" });
+        pa.Details.Add(new PAItemLine { Provider = "P100", CPT = "T1019", StartDate = d.AddDays(-10), EndDate = d.AddDays(-5) });
+        var l = new ServiceLine { ServiceDate = d, CPT = "T1019", Provider = "P100", Units = 2, CalculatedRate = new PayRate { AmountPerUnit = 5, Modifier = "U1" } };
+        l.PAs.Add(pa);
+        Assert.True(l.HasPAOnDate && l.HasPALineCPT && l.HasPALineModifier && l.HasPADetailsProvider && l.HasPADetailsCPT);
+        Assert.False(l.HasPADetailsOnDate || l.HasPAMultiplyLines || l.HasPAMultiplyDetails);
+        l.CalculatedRate.Modifier = "U2";
+        Assert.False(l.HasPALineModifier);
+        pa.Details.Add(new PAItemLine { Provider = "P100", CPT = "T1019", StartDate = d, EndDate = d });
+        Assert.True(l.HasPADetailsOnDate && l.HasPAMultiplyDetails);
+        pa.Lines.Add(new PAItemLine { CPT = "T1019" });
+        Assert.True(l.HasPAMultiplyLines);
+        Assert.Null(l.PAInternalError);
+        l.PAs.Add(new PAItem { PA = "P2", StartDate = d, EndDate = d });
+        Assert.Equal("SEVERAL PA ON DATE", l.PAInternalError);
+        l.ServiceDate = d.AddDays(20);
+        Assert.False(l.HasPAOnDate);
+        Assert.Equal("P1", l.PAItem.PA);
+
+        var facade = ServiceLineFacade.Instance;
+        Func<ServiceLineStatus.Types> status = () => facade.CalculateLineStatus(l).Type;
+        Assert.Equal(ServiceLineStatus.Types.NotEligible, status());
+        l.Eligibility = new Eligibility { IsEligibile = true };
+        Assert.Equal(ServiceLineStatus.Types.NeedToBill, status());
+        l.Label = "CLAIM7";
+        Assert.Equal(ServiceLineStatus.Types.Billed, status());
+        l.RecentRALines.Add(new Claims835.RALine { Id = 1, ICN = 1, Errors = { "A1" } });
+        Assert.Equal(ServiceLineStatus.Types.Denied, status());
+        l.RecentRALines.Add(new Claims835.RALine { Id = 2, ICN = 2, Paid = 4 });
+        Assert.Equal(ServiceLineStatus.Types.Underpaid, status());
+        Assert.Equal(6f, l.Own);
+        Assert.Empty(l.LastEOB);
+        l.RecentRALines.Add(new Claims835.RALine { Id = 3, ICN = 3, Paid = 6 });
+        Assert.Equal(ServiceLineStatus.Types.Paid, status());
+        l.Status = facade.CalculateLineStatus(l);
+        Assert.True(facade.IsAdjustable(l));
+        l.CalculatedRate.AmountPerUnit = 0;
+        Assert.Equal(ServiceLineStatus.Types.NoRate, status());
+
+        Assert.Equal(new ServiceLineKey { Provider = "P", Medicaid = "M", Date = d }, new ServiceLineKey { Provider = "P", Medicaid = "M", Date = d });
+        Assert.NotEqual(new ServiceLineKey { Provider = "P", Medicaid = "M", Date = d }, new ServiceLineKey { Provider = "P", Medicaid = "N", Date = d });
+
+        var planned = new ServiceLine { Units = 8, ServicePlan = new ServicePlan() };
+        planned.ServicePlan.Items["Daily"] = new List<PlanItem> { new PlanItem { Units = 5 }, new PlanItem { Units = 3 } };
+        Assert.Equal(new[] { 5, 3 }, ServiceLineFacade.SplitLines(new List<ServiceLine> { planned }).Select(x => x.Units));
+    }
 }
