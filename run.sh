@@ -24,14 +24,16 @@ printer() {
 }
 
 database() {
-    # PostgreSQL with the database "billing" (App.config) and its schema
+    # PostgreSQL with the databases named (App.config: billing; the tests': billing_test) and their schema
     install postgresql
     local v=$(ls /etc/postgresql | sort -n | tail -1)
     pg_lsclusters -h | grep -q online || $SUDO pg_ctlcluster "$v" main start
     local psql="$([ "$(id -u)" = 0 ] && echo runuser -u postgres -- || echo sudo -u postgres) psql -q -v ON_ERROR_STOP=1"
     $psql -tc "SELECT 1 FROM pg_roles WHERE rolname='billing'" | grep -q 1 || $psql -c "CREATE ROLE billing LOGIN PASSWORD 'billing'"
-    $psql -tc "SELECT 1 FROM pg_database WHERE datname='billing'" | grep -q 1 || $psql -c "CREATE DATABASE billing OWNER billing"
-    PGPASSWORD=billing psql -q -h localhost -U billing -d billing -v ON_ERROR_STOP=1 -f src/Billing/schema.sql
+    for db in "$@"; do
+        $psql -tc "SELECT 1 FROM pg_database WHERE datname='$db'" | grep -q 1 || $psql -c "CREATE DATABASE $db OWNER billing"
+        PGPASSWORD=billing PGOPTIONS='-c client_min_messages=warning' psql -q -h localhost -U billing -d "$db" -v ON_ERROR_STOP=1 -f src/Billing/schema.sql
+    done
 }
 
 install mono-devel libmono-system-windows-forms4.0-cil xvfb xauth xdg-utils
@@ -39,7 +41,7 @@ dotnet build Billing.slnx -nologo -v q -clp:ErrorsOnly
 
 case "$1" in
     test)
-        database
+        database billing_test
         runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe
         BROWSER=true xvfb-run -a mono "$runner" tests/bin/Debug/net48/Tests.dll -parallel none
         ;;
@@ -49,7 +51,7 @@ case "$1" in
         $([ "$3" = --preview ] && [ -z "$DISPLAY" ] && echo xvfb-run -a) mono examples/bin/Debug/net48/Examples.exe "$@"
         ;;
     billing)
-        database
+        database billing
         mono src/Billing/bin/Debug/net48/Billing.exe
         ;;
 esac
