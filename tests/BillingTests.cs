@@ -98,7 +98,7 @@ INSERT INTO billing_provider VALUES ('REF77','1234567890','Dr Lock');";
     [Fact]
     public void LoadShowsLinesWithTheirChecksMoneyAndStatus()
     {
-        Assert.Equal(4, grid_.Rows.Count);
+        Assert.Equal(4, form_.LinesPanel.AllLines.Count);
         int john = Row(1), denied = Row(4), paid = Row(2), noElig = Row(3);
         Assert.Equal("YES", Cell(john, "cEligibility"));
         Assert.Equal("NO", Cell(noElig, "cEligibility"));
