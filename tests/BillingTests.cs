@@ -17,7 +17,7 @@ public class BillingTests : IDisposable
     const string Rows = @"
 TRUNCATE service_provider, member, service_line, procedure_rate, plan_item, ra_line, ra_error, pa, pa_line, pa_detail, icd10,
   icd10_approve_status, member_lock_in_provider, billing_provider, mmis_credential, claim_package RESTART IDENTITY;
-INSERT INTO service_provider VALUES ('P100','Home Care','HDM'),('P200','Telbelia','TELBELIA');
+INSERT INTO service_provider VALUES ('P100'),('P200');
 INSERT INTO member VALUES ('M1','Smith','John','1950-01-02','M',true),('M2','Lee','Ann','1960-03-04','F',true),('M3','Doe','Jim','1970-05-06','M',false);
 INSERT INTO procedure_rate VALUES ('T1019','U1',5.5);
 INSERT INTO icd10 VALUES ('F20.9','Schizophrenia'),('I10','Hypertension');

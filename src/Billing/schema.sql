@@ -1,5 +1,5 @@
 -- The billing database: the tables the program reads and writes.
-CREATE TABLE IF NOT EXISTS service_provider (id text PRIMARY KEY, name text, db text);
+CREATE TABLE IF NOT EXISTS service_provider (id text PRIMARY KEY);
 CREATE TABLE IF NOT EXISTS member (medicaid text PRIMARY KEY, last_name text NOT NULL, first_name text NOT NULL,
     dob date, sex char(1), is_eligible boolean NOT NULL DEFAULT true);
 CREATE TABLE IF NOT EXISTS service_line (id serial PRIMARY KEY, db text, provider text NOT NULL, medicaid text NOT NULL,

@@ -90,16 +90,6 @@ namespace StaffPrint
             get { return heightPolicy_; }
             set { heightPolicy_ = value; }
         }
-        public float Width
-        {
-            get { return width_; }
-            set { width_ = value; widthPolicy_ = SizePolicy.Fixed; }
-        }
-        public float Height
-        {
-            get { return height_; }
-            set { height_ = value; heightPolicy_ = SizePolicy.Fixed; }
-        }
         public FloatEx W = null;
         public FloatEx H = null;
         public float WidthPadding = 0.01f;

@@ -12,14 +12,13 @@ namespace Common
                 c != null && (c.Contains(separator) || c.Contains("\"") || c.Contains("\n")) ? "\"" + c.Replace("\"", "\"\"") + "\"" : c)))) + "\r\n";
         }
 
-        /// <summary>Writes folder/name.csv (appended to when append is set) and returns its path.</summary>
-        public static string Save(string name, string text, bool append, string folder)
+        /// <summary>Writes folder/name.csv (appended to when append is set).</summary>
+        public static void Save(string name, string text, bool append, string folder)
         {
             folder = folder.Replace('\\', Path.DirectorySeparatorChar);
             Directory.CreateDirectory(folder);
             string path = Path.Combine(folder, name + ".csv");
             if (append) File.AppendAllText(path, text); else File.WriteAllText(path, text);
-            return path;
         }
     }
 }

@@ -101,7 +101,6 @@ namespace TELBELIA.DomainModel.Billing
         public string Modifier { get; set; }
         public DateTime StartDate { get; set; }
         public DateTime EndDate { get; set; }
-        public int Units { get; set; }
     }
 
     /// <summary>A prior authorization of a member.</summary>
@@ -223,8 +222,6 @@ namespace TELBELIA.DomainModel.Billing
     public class ServiceProvider
     {
         public string Id { get; set; }
-        public string Name { get; set; }
-        public string DB { get; set; }
 
         public static readonly string[] DBNames = { "PSS", "HDM", "HDM_AH", "TELBELIA", "TELBELIA_AH", "TELBELIA_CHI", "TELBELIA_GLOBAL", "SELRABEX" };
         public static string DBName(string code) { return code.Replace('_', ' '); }
@@ -235,7 +232,7 @@ namespace TELBELIA.DomainModel.Billing
             get
             {
                 return all_ ?? (all_ = Adapt.Query(Adapt.Open, "SELECT * FROM service_provider ORDER BY id",
-                    r => new ServiceProvider { Id = r.Get<string>("id"), Name = r.Get<string>("name"), DB = r.Get<string>("db") })
+                    r => new ServiceProvider { Id = r.Get<string>("id") })
                     .ToDictionary(p => p.Id));
             }
         }

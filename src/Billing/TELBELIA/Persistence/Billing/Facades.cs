@@ -105,8 +105,8 @@ namespace TELBELIA.Persistence.Billing
                 Id = r.Get<int>("id"), PA = r.Get<string>("pa_number"), StartDate = r.Get<DateTime>("start_date"), EndDate = r.Get<DateTime>("end_date")
             }));
             var byId = pas.ToDictionary(p => p.Value.Id, p => p.Value);
-            Adapt.Query(conn, "SELECT * FROM pa_line", r => { byId[r.Get<int>("pa_id")].Lines.Add(new PAItemLine { CPT = r.Get<string>("cpt"), Modifier = r.Get<string>("modifier"), Units = r.Get<int>("units") }); return 0; });
-            Adapt.Query(conn, "SELECT * FROM pa_detail", r => { byId[r.Get<int>("pa_id")].Details.Add(new PAItemLine { Provider = r.Get<string>("provider"), CPT = r.Get<string>("cpt"), StartDate = r.Get<DateTime>("start_date"), EndDate = r.Get<DateTime>("end_date"), Units = r.Get<int>("units") }); return 0; });
+            Adapt.Query(conn, "SELECT * FROM pa_line", r => { byId[r.Get<int>("pa_id")].Lines.Add(new PAItemLine { CPT = r.Get<string>("cpt"), Modifier = r.Get<string>("modifier") }); return 0; });
+            Adapt.Query(conn, "SELECT * FROM pa_detail", r => { byId[r.Get<int>("pa_id")].Details.Add(new PAItemLine { Provider = r.Get<string>("provider"), CPT = r.Get<string>("cpt"), StartDate = r.Get<DateTime>("start_date"), EndDate = r.Get<DateTime>("end_date") }); return 0; });
             return pas;
         }
 

@@ -7,7 +7,6 @@ namespace TELBELIA.Persistence.Common
     public class ICD10
     {
         public string Code { get; set; }
-        public string Description { get; set; }
         public string Url { get { return "https://www.icd10data.com/search?s=" + Uri.EscapeDataString(Code); } }
     }
 
@@ -16,7 +15,7 @@ namespace TELBELIA.Persistence.Common
         public static ICD10 Get(string code)
         {
             return Adapt.Query(Adapt.Open, "SELECT * FROM icd10 WHERE code = @p0",
-                r => new ICD10 { Code = r.Get<string>("code"), Description = r.Get<string>("description") }, code).FirstOrDefault();
+                r => new ICD10 { Code = r.Get<string>("code") }, code).FirstOrDefault();
         }
     }
 }
