@@ -75,7 +75,7 @@ class Examples
         public override bool Print(Graphics g, ref RectangleF rf)
         {
             RectangleF r = new RectangleF(Left, Top, Parent != null ? Parent.Rectangle.Width : 200, 30);
-            g.DrawString(text_, Style.Font, new SolidBrush(Style.CellForeColor), r, Style.Format);
+            using (Brush brush = new SolidBrush(Style.CellForeColor)) g.DrawString(text_, Style.Font, brush, r, Style.Format);
             return true;
         }
     }

@@ -274,6 +274,14 @@ INSERT INTO billing_provider VALUES ('REF77','1234567890','Dr Lock');";
         var csv = Directory.GetFiles("c:/kdcdata/nodetask", "task.csv", SearchOption.AllDirectories).OrderBy(File.GetLastWriteTime).Last();
         Assert.Equal("Username,Password,ICN,Amount\r\nYOUR_MMIS_LOGIN,secret,2026000111,22\r\n", File.ReadAllText(csv));
         Assert.Single(form_.LinesPanel.CreateCheckedLinesViewTask());
+
+        // a checked line that can't be adjusted, though an RA line paid it, gives no task
+        Adapt.Command(Adapt.Open, null, "INSERT INTO mmis_credential VALUES ('LOGIN2','secret2','456','P200',false)").ExecuteNonQuery();
+        form_.LinesPanel.Lines.Single(l => l.Id == 3).RecentRALines.Add(new Claims835.RALine { Id = 99, Provider = "P200", Medicaid = "M3", ServiceDate = DateTime.Today.AddDays(-10), ICN = 2026000333, Paid = 9 });
+        Check(3);
+        int tasks = Directory.GetFiles("c:/kdcdata/nodetask", "task.csv", SearchOption.AllDirectories).Length;
+        form_.LinesPanel.AdjustPerNodeRobot();
+        Assert.Equal(tasks + 1, Directory.GetFiles("c:/kdcdata/nodetask", "task.csv", SearchOption.AllDirectories).Length);
     }
 
     [Fact]

@@ -63,8 +63,13 @@ public class LibraryTests : System.IDisposable
         t.SetRowHeight(50, Print1.Table.TableRow.SizePolicy.Fixed, 1);
         t.Append("grow");
         t.SetRowHeight(80, Print1.Table.TableRow.SizePolicy.Grow, 2);
+        var box = t.Append("after text", new Print1.Checkbox(true, ""));
+        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
+        var wrapped = t.Append(lines)[0];
         var g = NewGraphics();
         doc.PreparePrintPages(g, Bounds);
+        Assert.Equal(new[] { 0, 1 }, box.Keys);
+        Assert.Equal(g.MeasureString(lines, wrapped.Style.Font).Height, wrapped.DrawedHeight(g), 2);
         Assert.Equal(2, cells[0].ColSpan);
         Assert.Equal(2, cells.Keys.Last());
         Assert.Equal(t.Columns[2].DrawedLeft(g), cells[0].CellRectangle(g).Right, 2);
@@ -96,6 +101,8 @@ public class LibraryTests : System.IDisposable
         t.Append("left", "right");
         var inner = t.AddTable(1, 1);
         inner.Append("in1", "in2");
+        var spanned = t.AddTable(0, 2, 2);
+        spanned.Append("wide");
         var g = NewGraphics();
         doc.PreparePrintPages(g, Bounds);
         Assert.Equal(t.Columns[1].DrawedLeft(g), inner.Columns[0].DrawedLeft(g), 2);
@@ -107,16 +114,21 @@ public class LibraryTests : System.IDisposable
         Assert.Equal(Color.Red.ToArgb(), s.ForeColor.ToArgb());
         Assert.Equal(Print1.Style.GAlignment.Right, s.Align);
         Assert.Equal(14f, s.Resize(2).FontSize);
+        Assert.Equal(2, spanned.ColSpan);
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try { Assert.Equal(10.5f, new Print1.Style("fontSize:10.5").FontSize); }
+        finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
     }
 
     [Fact]
     public void Print1_PreparedPageSplitsByBounds()
     {
         var page = new Print1.PreparedPrint.Page();
-        foreach (float y in new[] { 30f, 150f, 250f })
+        foreach (float y in new[] { 30f, 150f, 250f, 0f })
             page.AddItem(new Print1.PreparedPrint.Rect { Rectangle = new RectangleF(0, y, 10, 10) });
         var pages = page.Split(new RectangleF(0, 20, 100, 100));
-        Assert.Equal(new[] { 1, 1, 1 }, pages.Select(p => p.Items.Count));
+        Assert.Equal(new[] { 2, 1, 1 }, pages.Select(p => p.Items.Count));
         Assert.Equal(30f, pages[0].Items[0].Rectangle.Top);
         Assert.Equal(150f - 120f + 20f, pages[1].Items[0].Rectangle.Top);
     }
@@ -139,6 +151,9 @@ public class LibraryTests : System.IDisposable
         doc.PrintPages[0].Print(g);
         var split = doc.PrintPages[0].Split(new RectangleF(0, 0, 500, t.Rows[1].DrawedTop(g) - 1));
         Assert.True(split.Count > 1);
+        var atTop = new StaffPrint.PreparedPrint.Page();
+        atTop.AddItem(new StaffPrint.PreparedPrint.Rect { Rectangle = new RectangleF(0, 0, 10, 10) });
+        Assert.Single(atTop.Split(Bounds));
     }
 
     [Fact]
@@ -152,12 +167,15 @@ public class LibraryTests : System.IDisposable
         t.Columns[0].Policy = StaffPrint.Table.SizePolicy.Autosize;
         t.Columns[1].Size = 100;
         t.Rows[0].Size = 40;
+        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
+        var wrapped = t.AddItem(2, 1, new StaffPrint.Text(lines, ""));
         var g = NewGraphics();
         doc.PreparePrintPages(g, Bounds);
         Assert.Equal(wide.DrawedWidth(g), t.Columns[0].DrawedWidth(g), 2);
         Assert.Equal(100f, t.Columns[1].DrawedWidth(g));
         Assert.Equal(Bounds.Width - 100 - wide.DrawedWidth(g), t.Columns[2].DrawedWidth(g), 2);
         Assert.Equal(40f, t.Rows[0].DrawedHeight(g));
+        Assert.Equal(g.MeasureString(lines, wrapped.Style.Font).Height, t.Rows[1].DrawedHeight(g), 2);
     }
 
     [Fact]
@@ -169,9 +187,12 @@ public class LibraryTests : System.IDisposable
         t.Add(true, 0, 1);
         t.Add("John", 1, 0);
         t.Add(false, 1, 1);
+        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
+        t.Add(lines, 2, 0);
         var g = NewGraphics();
         t.Print(g);
-        Assert.Equal(2, t.RowCount);
+        Assert.Equal(3, t.RowCount);
+        Assert.Equal(g.MeasureString(lines, t.Cell(2, 0).Font).Height, t.RowHeight(2), 2);
         Assert.Equal(200f, t.ColumnWidth(1));
         Assert.True(t.RowHeight(0) > 0);
     }
@@ -181,6 +202,7 @@ public class LibraryTests : System.IDisposable
     {
         var t = new StaffReport.Table();
         t.Style.Size = new SizeF(400, 0);
+        t.ColumnStyle(0).WidthPolicy = StaffReport.Style.SizePolicy.Auto;
         t.ColumnStyle(0).WidthPolicy = StaffReport.Style.SizePolicy.Fixed;
         t.ColumnStyle(0).Size = new SizeF(100, 0);
         t.Add("a", 0, 0);
@@ -191,7 +213,6 @@ public class LibraryTests : System.IDisposable
         inner.Add("x", 0, 0);
         inner.Add(true, 0, 1);
         var g = NewGraphics();
-        inner.CalculateWidth(g, 150);
         t.Print(g);
         Assert.Equal(100f, t.ColumnWidth(0));
         Assert.Equal(150f, t.ColumnWidth(1));
@@ -203,7 +224,7 @@ public class LibraryTests : System.IDisposable
     [Fact]
     public void RepTable_StyleStringsAndElementPlacement()
     {
-        var s = new RepTable.Style("align:right;fontSize:12;fontColor:Blue;cellBackColor:Yellow");
+        var s = new RepTable.Style("align:right;fontSize:12;flag;fontColor:Blue;cellBackColor:Yellow");
         s.ApplyStyle("fontSize:20");
         Assert.Equal(StringAlignment.Far, s.Format.Alignment);
         Assert.Equal(12f, s.FontSize);

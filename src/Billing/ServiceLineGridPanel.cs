@@ -482,20 +482,23 @@ namespace Billing
                     rects[i] = new RectangleF(r.X + w * i, r.Y, w, r.Height);
                     string msg = drawUnits[i].Text;
                     var isSelected = grid_.Rows[e.RowIndex].Cells[e.ColumnIndex].Selected;
-                    Pen p = new Pen(isSelected ? SystemColors.Highlight : drawUnits[i].BackColor);
-                    Pen p2 = new Pen(isSelected ? SystemColors.HighlightText : drawUnits[i].ForeColor);
-                    g.FillRectangle(p.Brush, rects[i]);
+                    SolidBrush p = new SolidBrush(isSelected ? SystemColors.Highlight : drawUnits[i].BackColor);
+                    SolidBrush p2 = new SolidBrush(isSelected ? SystemColors.HighlightText : drawUnits[i].ForeColor);
+                    g.FillRectangle(p, rects[i]);
                     Font font = drawUnits[i].Font;
                     if (font == null)
                         font = grid_.Font;
                     SizeF textSize = g.MeasureString(msg, font);
                     float locY = rects[i].Y + (rects[i].Height - textSize.Height) / 2;
                     float locX = rects[i].X + (rects[i].Width - textSize.Width) / 2;
-                    g.DrawString(msg, font, p2.Brush,
+                    g.DrawString(msg, font, p2,
                         new RectangleF(locX, locY, textSize.Width, textSize.Height));
+                    p.Dispose();
+                    p2.Dispose();
                     if (i > 0)
                     {
-                        g.DrawLine(new Pen(Brushes.Gray, 0.01f), rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
+                        using (Pen line = new Pen(Brushes.Gray, 0.01f))
+                            g.DrawLine(line, rects[i].X, rects[i].Y, rects[i].X, rects[i].Bottom);
                     }
                 } 
                 e.Paint(e.CellBounds, DataGridViewPaintParts.Border);
@@ -876,6 +879,7 @@ namespace Billing
                     }
                     var remove = l.Where(x => x.Value.LastPaidICN == null).Select(x => x.Key).ToList();
                     foreach (var id in remove) l.Remove(id); 
+                    if (!l.Any()) return;
 
                     var id1 = Claiming.ClaimPackage.Create(type == ClaimType.Adjust ? Claiming.ClaimPackage.Types.Adjust : Claiming.ClaimPackage.Types.Void);
                     paths.Add(Engine.Prepare837p(l.Values.ToArray(), id1, type, false, false));
@@ -1002,13 +1006,18 @@ namespace Billing
                 if (ids.Any())
                 {
                     var ralines = RALineFacade.Instance.GetByLines(Adapt.Open, ids);
-                    var ralines2 = CheckedLines.Values.SelectMany(l => l.RecentRALines);
+                    var ralines2 = lines.Values.SelectMany(l => l.RecentRALines);
                     var raLinesUnion = ralines.Union(ralines2).ToList();
                     raLinesUnion.RemoveAll(x => !x.IsPaid);
                     var raProviders = raLinesUnion.GroupBy(l => l.Provider);
                     foreach (var provider in raProviders)
                     {
                         var cred = passwords.FirstOrDefault(f => f.ProviderId == provider.Key);
+                        if (cred == null)
+                        {
+                            MessageBox.Show("MMIS credentials not found for provider " + provider.Key + ".");
+                            continue;
+                        }
                         string[] excelHeader = new string[] { "Username", "Password", "ICN", "Amount" };
                         List<List<string>> raweData = new List<List<string>>();
                         var raDictionary = provider.GroupBy(p => new ServiceLineKey() { Provider = provider.Key, Medicaid = p.Medicaid, Date = p.ServiceDate })

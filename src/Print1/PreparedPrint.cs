@@ -29,7 +29,7 @@ namespace Print1
 
                 foreach (Item i in items)
                 {
-                    if (i.Rectangle.Top > begin && i.Rectangle.Top <= end)
+                    if ((begin == 0 || i.Rectangle.Top > begin) && i.Rectangle.Top <= end)
                     {
                         i.Rectangle = new RectangleF(i.Rectangle.X, i.Rectangle.Y - begin + (begin == 0 ? 0 : bounds.Top), i.Rectangle.Width, i.Rectangle.Height);
                         cur.Add(i);
@@ -114,36 +114,36 @@ namespace Print1
                 RectangleF rf = Rectangle;
                 if (backColor_ != Color.Empty)
                 {
-                    gr.FillRectangle(new Pen(backColor_).Brush, rf);
+                    using (Brush brush = new SolidBrush(backColor_)) gr.FillRectangle(brush, rf);
                 }
 
                 if (topBorderWidth_ > 0)
                 {
-                    Pen pen = new Pen(color_, topBorderWidth_);
+                    using (Pen pen = new Pen(color_, topBorderWidth_))
                     gr.DrawLine(pen, rf.Left, rf.Top, rf.Right, rf.Top);
                 }
 
                 if (bottomBorderWidth_ > 0)
                 {
-                    Pen pen = new Pen(color_, bottomBorderWidth_);
+                    using (Pen pen = new Pen(color_, bottomBorderWidth_))
                     gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Right, rf.Bottom);
                 }
 
                 if (rightBorderWidth_ > 0)
                 {
-                    Pen pen = new Pen(color_, rightBorderWidth_);
+                    using (Pen pen = new Pen(color_, rightBorderWidth_))
                     gr.DrawLine(pen, rf.Right, rf.Bottom, rf.Right, rf.Top);
                 }
 
                 if (leftBorderWidth_ > 0)
                 {
-                    Pen pen = new Pen(color_, leftBorderWidth_);
+                    using (Pen pen = new Pen(color_, leftBorderWidth_))
                     gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Left, rf.Top);
                 }
 
                 if (outerBorderWidth_ > 0)
                 {
-                    Pen pen = new Pen(color_, outerBorderWidth_);
+                    using (Pen pen = new Pen(color_, outerBorderWidth_))
                     if (ellipceBorder)
                     {
                         gr.DrawEllipse(pen, rf.X, rf.Y, rf.Width, rf.Height);
@@ -180,7 +180,7 @@ namespace Print1
             public override void Print(Graphics gr)
             {
                 RectangleF rf = Rectangle;
-                gr.DrawString(text_, font_, new Pen(color_).Brush, rf, Format);
+                using (Brush brush = new SolidBrush(color_)) gr.DrawString(text_, font_, brush, rf, Format);
             }
 
         }

@@ -82,7 +82,7 @@ namespace Print1
         public Item GetItem(int col, int row)
         {
             string k = Key(col, row);
-            return items_.ContainsKey(k) ? items_[k] : null;
+            return k != null && items_.ContainsKey(k) ? items_[k] : null;
         }
 
         List<TableRow> rows_ = new List<TableRow>();
@@ -240,11 +240,11 @@ namespace Print1
 
         public Table AddTable(int col, int row, params int[] list)
         {
-            return Add(col, row, new Table(), list)[col] as Table;
+            return Add(col, row, new object[] { new Table() }.Concat(list.Cast<object>()).ToArray())[col] as Table;
         }
         public Table AppendTable(params int[] list)
         {
-            return Append(new Table(), list)[0] as Table;
+            return Append(new object[] { new Table() }.Concat(list.Cast<object>()).ToArray())[0] as Table;
         }
         public Dictionary<int, Item> Insert(int col, params object[] list)
         {
@@ -334,6 +334,7 @@ namespace Print1
                     Item item = list[i] as Item;
                     if (item != null)
                     {
+                        if (last != null) cnt = last.Col + last.ColSpan;
                         last = item;
                         added = false;
                         addStyle = true;
@@ -703,7 +704,7 @@ namespace Print1
                                 w -= c.DrawedWidth(gr);//отняли estimated size
                         }
 
-                        res = (ExtendFactor * w) / (partTotal);
+                        res = ((ExtendFactor == 0 ? 1 : ExtendFactor) * w) / (partTotal);
                         break;
                 }
                 W = new FloatEx(res);
@@ -785,7 +786,7 @@ namespace Print1
                             else
                                 h -= r.DrawedHeight(gr);
                         }
-                        res = (ExtendFactor * h) / (partTotal);
+                        res = ((ExtendFactor == 0 ? 1 : ExtendFactor) * h) / (partTotal);
                         break;
                 }
                 H = new FloatEx(res);
@@ -973,6 +974,7 @@ namespace Print1
                     gr.PageUnit = System.Drawing.GraphicsUnit.Inch;
                     gr.Clear(System.Drawing.Color.White);
                     PrintPage(e, gr);
+                    gr.Dispose();
 
                     images_.Add(img);
                 }
@@ -993,6 +995,8 @@ namespace Print1
                 RectangleF src = new RectangleF(0, 0, img.Width, img.Height);
                 e.Graphics.DrawImage(img, destr, src, GraphicsUnit.Pixel);
                 e.Graphics.Flush();
+                gr.Dispose();
+                img.Dispose();
 
             }
 
@@ -1009,8 +1013,10 @@ namespace Print1
                     {
                         for (int i = 0; i < images_.Count; i++)
                         {
-                            images_[i].Save(ImageSavePath + "\\" + ImagePrefixe + (images_.Count == 1 ? "" : "_page_" + (i + 1).ToString()) + ".jpg", System.Drawing.Imaging.ImageFormat.Jpeg);
+                            images_[i].Save(System.IO.Path.Combine(ImageSavePath, ImagePrefixe + (images_.Count == 1 ? "" : "_page_" + (i + 1).ToString()) + ".jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                            images_[i].Dispose();
                         }
+                        images_.Clear();
 
                     }
                 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 using System.Drawing.Printing;
 using StaffPrint;
@@ -57,7 +58,7 @@ namespace Print1
 			get
 			{
 				Style ret = new Style(this);
-				ret.FontStyle = FontStyle.Bold;
+				ret.FontStyle = ret.FontStyle | FontStyle.Bold;
 				return ret;
 			}
 		}
@@ -66,7 +67,7 @@ namespace Print1
 			get
 			{
 				Style ret = new Style(this);
-				ret.FontStyle = FontStyle.Italic;
+				ret.FontStyle = ret.FontStyle | FontStyle.Italic;
 				return ret;
 			}
 		}
@@ -189,7 +190,7 @@ namespace Print1
 				foreach (string p in pairs)
 				{
 					string[] val = p.Split(new char[] { ':' }, StringSplitOptions.None);
-					values_[val[0]] = val[1];
+					if (val.Length > 1) values_[val[0].Trim()] = val[1].Trim();
 				}
 			}
 
@@ -231,6 +232,7 @@ namespace Print1
 			{
 				if (value == FontStyle.Bold) values_["fontStyle"] = "bold";
 				if (value == FontStyle.Italic) values_["fontStyle"] = "italic";
+				if (value == (FontStyle.Bold | FontStyle.Italic)) values_["fontStyle"] = "bold,italic";
 			}
 		}
 		public string FontFamilyName
@@ -252,11 +254,11 @@ namespace Print1
 				float result = 10f;
 				if (values_.ContainsKey("fontSize"))
 				{
-					result = Convert.ToSingle(values_["fontSize"]);
+					result = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
 				}
 				return result;
 			}
-			set { values_["fontSize"] = value.ToString(); }
+			set { values_["fontSize"] = value.ToString(CultureInfo.InvariantCulture); }
 		}
 		public Color CellBackColor
 		{
@@ -265,11 +267,12 @@ namespace Print1
 				Color result = Color.Empty;
 				if (values_.ContainsKey("cellBackColor"))
 				{
-					result = Color.FromName(values_["cellBackColor"]);
+					string v = values_["cellBackColor"];
+					result = v.StartsWith("#") ? ColorTranslator.FromHtml(v) : Color.FromName(v);
 				}
 				return result;
 			}
-			set { values_["cellBackColor"] = value.Name; }
+			set { values_["cellBackColor"] = value.IsNamedColor ? value.Name : ColorTranslator.ToHtml(value); }
 		}
 		public Color ForeColor
 		{
@@ -779,7 +782,7 @@ namespace Print1
 			}
 			else
 			{
-				float heightByWords = gr.MeasureString(text_, Style.Font, new SizeF(DrawedWidth(gr), 100f)).Height;
+				float heightByWords = gr.MeasureString(text_, Style.Font, new SizeF(DrawedWidth(gr), float.MaxValue)).Height;
 				if (heightPolicy_ == SizePolicy.Autosize)
 				{
 					H = new FloatEx(heightByWords);

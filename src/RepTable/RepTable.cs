@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
@@ -46,6 +47,7 @@ namespace RepTable
         public Style(Style style)
         {
             this.ApplyStyle(style);
+            sep_ = style.sep_;
         }
 
         public bool Separator { get { return sep_; } }
@@ -65,9 +67,9 @@ namespace RepTable
                     foreach (string w in words)
                     {
                         string[] ww = w.Split(new char[] { ':' });
-                        if (!values_.ContainsKey(ww[0]))
+                        if (ww.Length > 1 && !values_.ContainsKey(ww[0].Trim()))
                         {
-                            values_[ww[0]] = ww[1];
+                            values_[ww[0].Trim()] = ww[1].Trim();
                         }
                     }
                 }
@@ -131,7 +133,7 @@ namespace RepTable
                 float size = 10;
                 if (values_.ContainsKey("fontSize"))
                 {
-                    size = Convert.ToSingle(values_["fontSize"]);
+                    size = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
                 }
                 return size;
             }

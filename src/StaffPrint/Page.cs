@@ -174,7 +174,7 @@ namespace StaffPrint
                             if (l.Policy == SizePolicy.Percent) partTotal += l.ExtendFactor == 0 ? 1 : l.ExtendFactor;
                             else s -= l.DrawedSize(gr);
                         }
-                        res = ExtendFactor * s / partTotal;
+                        res = (ExtendFactor == 0 ? 1 : ExtendFactor) * s / partTotal;
                         break;
                 }
                 Measured = new FloatEx(res);

@@ -32,7 +32,7 @@ namespace StaffPrint
 				float end = begin == 0f?begin + bounds.Top + bounds.Height:begin + bounds.Height;
 				foreach (Item item in items)
 				{
-					if (item.Rectangle.Top > begin && item.Rectangle.Top <= end)
+					if ((begin == 0f || item.Rectangle.Top > begin) && item.Rectangle.Top <= end)
 					{
 						item.Rectangle = new RectangleF(item.Rectangle.X, item.Rectangle.Y - begin + (begin == 0f?0f:bounds.Top), item.Rectangle.Width, item.Rectangle.Height);
 						ret.Add(item);
@@ -116,39 +116,39 @@ namespace StaffPrint
 
 				if (backColor_ != Color.Empty)
 				{
-					gr.FillRectangle(new Pen(backColor_).Brush, r);
+					using (Brush brush = new SolidBrush(backColor_)) gr.FillRectangle(brush, r);
 				}
 
 				// horizontal lines
 				if (topBorderWidth_ > 0f)
 				{
-					Pen pen = new Pen(color_, topBorderWidth_);
+					using (Pen pen = new Pen(color_, topBorderWidth_))
 					gr.DrawLine(pen, r.Left, r.Top, r.Right, r.Top);
 				}
 
 				if (bottomBorderWidth_ > 0f)
 				{
-					Pen pen = new Pen(color_, bottomBorderWidth_);
+					using (Pen pen = new Pen(color_, bottomBorderWidth_))
 					gr.DrawLine(pen, r.Left, r.Bottom, r.Right, r.Bottom);
 				}
 
 				// vertical lines
 				if (rightBorderWidth_ > 0f)
 				{
-					Pen pen = new Pen(color_, rightBorderWidth_);
+					using (Pen pen = new Pen(color_, rightBorderWidth_))
 					gr.DrawLine(pen, r.Right, r.Bottom, r.Right, r.Top);
 				}
 
 				if (leftBorderWidth_ > 0f)
 				{
-					Pen pen = new Pen(color_, leftBorderWidth_);
+					using (Pen pen = new Pen(color_, leftBorderWidth_))
 					gr.DrawLine(pen, r.Left, r.Bottom, r.Left, r.Top);
 				}
 
 				// whole rectangle
 				if (outerBorderWidth_ > 0f)
 				{
-					Pen pen = new Pen(color_, outerBorderWidth_);
+					using (Pen pen = new Pen(color_, outerBorderWidth_))
 					if (ellipceBorder)
 					{
 						gr.DrawEllipse(pen, r.X, r.Y, r.Width, r.Height);
@@ -186,7 +186,7 @@ namespace StaffPrint
 			public override void Print(Graphics gr)
 			{
 				RectangleF rec = Rectangle;
-				gr.DrawString(text_, font_, new Pen(color_).Brush, rec, Format);
+				using (Brush brush = new SolidBrush(color_)) gr.DrawString(text_, font_, brush, rec, Format);
 			}
 		}
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 
 namespace StaffPrint
@@ -52,7 +53,7 @@ namespace StaffPrint
         {
             get {
                 Style style = new Style(this);
-                style.FontStyle = FontStyle.Bold;
+                style.FontStyle = style.FontStyle | FontStyle.Bold;
                 return style;
             }
         }
@@ -162,7 +163,7 @@ namespace StaffPrint
                 foreach (var m in ms)
                 {
                     var kv = m.Split(':');
-                    values_[kv[0]] = kv[1];
+                    if (kv.Length > 1) values_[kv[0].Trim()] = kv[1].Trim();
                 }
             }
         }
@@ -198,6 +199,7 @@ namespace StaffPrint
             {
                 if (value == FontStyle.Bold) values_["fontStyle"] = "bold";
                 if (value == FontStyle.Italic) values_["fontStyle"] = "italic";
+                if (value == (FontStyle.Bold | FontStyle.Italic)) values_["fontStyle"] = "bold,italic";
             }
         }
 
@@ -221,12 +223,12 @@ namespace StaffPrint
                 float size = 10.0f;
                 if (values_.ContainsKey("fontSize"))
                 {
-                    size = Convert.ToSingle(values_["fontSize"]);
+                    size = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
                 }
                 return size;
             }
             set {
-                values_["fontSize"] = value.ToString();
+                values_["fontSize"] = value.ToString(CultureInfo.InvariantCulture);
             }
         }
 

@@ -112,7 +112,7 @@ namespace StaffPrint
             }
             else
             {
-                var h = gr.MeasureString(text_, Style.Font, new SizeF(DrawedWidth(gr),100)).Height;
+                var h = gr.MeasureString(text_, Style.Font, new SizeF(DrawedWidth(gr),float.MaxValue)).Height;
                 if (heightPolicy_ == SizePolicy.Autosize)
                 {
                     H = new FloatEx(h);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Drawing;
 
 namespace StaffReport
@@ -62,7 +63,7 @@ namespace StaffReport
                     break;
 
             }
-            this.ApplyStyle(string.Format("{0}:{1}", key, val));
+            values_[key] = val;
         }
 
         public SizePolicy WidthPolicy
@@ -125,9 +126,9 @@ namespace StaffReport
                 foreach (string w in words)
                 {
                     string[] ww = w.Split(new char[] { ':' });
-                    if (!values_.ContainsKey(ww[0]))
+                    if (ww.Length > 1 && !values_.ContainsKey(ww[0].Trim()))
                     {
-                        values_[ww[0]] = ww[1];
+                        values_[ww[0].Trim()] = ww[1].Trim();
                     }
                 }
             }
@@ -184,7 +185,7 @@ namespace StaffReport
                 float size = 10;
                 if (values_.ContainsKey("fontSize"))
                 {
-                    size = Convert.ToSingle(values_["fontSize"]);
+                    size = Convert.ToSingle(values_["fontSize"], CultureInfo.InvariantCulture);
                 }
                 return size;
             }
@@ -254,7 +255,7 @@ namespace StaffReport
 
         public override float RealHeight(System.Drawing.Graphics g, float w)
         {
-            float h = g.MeasureString(text_, Font, new SizeF(w, 100)).Height;
+            float h = g.MeasureString(text_, Font, new SizeF(w, float.MaxValue)).Height;
 
             return h;
         }
@@ -318,7 +319,7 @@ namespace StaffReport
             float x = this.RealLeft(g);
             float y = this.RealTop(g);
             RectangleF rf = new RectangleF(x, y, width, height);
-            g.DrawRectangle(new Pen(Brushes.Black, 0.01f), x, y, width, height);
+            using (Pen pen = new Pen(Brushes.Black, 0.01f)) g.DrawRectangle(pen, x, y, width, height);
             if (val_)
             {
                 g.DrawString("v", Font, Brushes.Black, rf, Style.Format);
@@ -368,9 +369,9 @@ namespace StaffReport
                 Style s = new Style(style_);
                 if (parent_ != null)
                 {
-                    s.ApplyStyle(parent_.DefaultColumnStyle);
                     s.ApplyStyle(parent_.RowStyle(row_));
                     s.ApplyStyle(parent_.ColumnStyle(col_));
+                    s.ApplyStyle(parent_.DefaultColumnStyle);
                     s.ApplyStyle(parent_.RealStyle);
                 }
                 return s;
@@ -590,6 +591,7 @@ namespace StaffReport
         {
             float total = w;
             float flexiblecols = 0;
+            columnsWidth_.Clear();
             for (int i = 0; i < this.ColumnCount; i++)
             {
                 Style cs = this.ColumnStyle(i);
@@ -680,6 +682,7 @@ namespace StaffReport
                 {
                     w += this.columnsWidth_[i];
                 }
+                if (c is Table) (c as Table).CalculateWidth(g, w);
                 h = c.RealHeight(g, w) / c.RowSpan;
                 for (int i = c.Row; i < c.Row + c.RowSpan; i++)
                 {
@@ -702,7 +705,7 @@ namespace StaffReport
             float x = this.RealLeft(g);
             float y = this.RealTop(g);
 
-            g.DrawRectangle(new Pen(Brushes.Black, 0.01f), x, y, width, height);
+            using (Pen pen = new Pen(Brushes.Black, 0.01f)) g.DrawRectangle(pen, x, y, width, height);
 
 
             foreach (Cell c in cells_.Values)

@@ -19,6 +19,7 @@ namespace CMN
             {
                 if (open_ == null || open_.State != System.Data.ConnectionState.Open)
                 {
+                    if (open_ != null) open_.Dispose();
                     open_ = new NpgsqlConnection(ConfigurationManager.ConnectionStrings["Billing"].ConnectionString);
                     open_.Open();
                 }

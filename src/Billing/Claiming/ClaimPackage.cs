@@ -10,7 +10,8 @@ namespace Claiming
 
         public static int Create(Types type)
         {
-            return (int)Adapt.Command(Adapt.Open, null, "INSERT INTO claim_package (type) VALUES (@p0) RETURNING id", type.ToString()).ExecuteScalar();
+            using (var cmd = Adapt.Command(Adapt.Open, null, "INSERT INTO claim_package (type) VALUES (@p0) RETURNING id", type.ToString()))
+                return (int)cmd.ExecuteScalar();
         }
     }
 
