@@ -18,6 +18,7 @@ public class LibraryTests : System.IDisposable
         bitmap_.Dispose();
     }
     static readonly RectangleF Bounds = new RectangleF(10, 20, 500, 300);
+    const string ManyLines = "long\ntext\nwrapping\nover\nmany\nlines\nin\na\nnarrow\ncolumn";
 
     [Fact]
     public void Print1_DocumentLaysOutTextAndBoxesIntoRowsAndPrints()
@@ -64,12 +65,11 @@ public class LibraryTests : System.IDisposable
         t.Append("grow");
         t.SetRowHeight(80, Print1.Table.TableRow.SizePolicy.Grow, 2);
         var box = t.Append("after text", new Print1.Checkbox(true, ""));
-        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
-        var wrapped = t.Append(lines)[0];
+        var wrapped = t.Append(ManyLines)[0];
         var g = NewGraphics();
         doc.PreparePrintPages(g, Bounds);
         Assert.Equal(new[] { 0, 1 }, box.Keys);
-        Assert.Equal(g.MeasureString(lines, wrapped.Style.Font).Height, wrapped.DrawedHeight(g), 2);
+        Assert.Equal(g.MeasureString(ManyLines, wrapped.Style.Font).Height, wrapped.DrawedHeight(g), 2);
         Assert.Equal(2, cells[0].ColSpan);
         Assert.Equal(2, cells.Keys.Last());
         Assert.Equal(t.Columns[2].DrawedLeft(g), cells[0].CellRectangle(g).Right, 2);
@@ -167,15 +167,14 @@ public class LibraryTests : System.IDisposable
         t.Columns[0].Policy = StaffPrint.Table.SizePolicy.Autosize;
         t.Columns[1].Size = 100;
         t.Rows[0].Size = 40;
-        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
-        var wrapped = t.AddItem(2, 1, new StaffPrint.Text(lines, ""));
+        var wrapped = t.AddItem(2, 1, new StaffPrint.Text(ManyLines, ""));
         var g = NewGraphics();
         doc.PreparePrintPages(g, Bounds);
         Assert.Equal(wide.DrawedWidth(g), t.Columns[0].DrawedWidth(g), 2);
         Assert.Equal(100f, t.Columns[1].DrawedWidth(g));
         Assert.Equal(Bounds.Width - 100 - wide.DrawedWidth(g), t.Columns[2].DrawedWidth(g), 2);
         Assert.Equal(40f, t.Rows[0].DrawedHeight(g));
-        Assert.Equal(g.MeasureString(lines, wrapped.Style.Font).Height, t.Rows[1].DrawedHeight(g), 2);
+        Assert.Equal(g.MeasureString(ManyLines, wrapped.Style.Font).Height, t.Rows[1].DrawedHeight(g), 2);
     }
 
     [Fact]
@@ -187,12 +186,11 @@ public class LibraryTests : System.IDisposable
         t.Add(true, 0, 1);
         t.Add("John", 1, 0);
         t.Add(false, 1, 1);
-        string lines = "long text wrapping over many lines in a narrow column".Replace(" ", "\n");
-        t.Add(lines, 2, 0);
+        t.Add(ManyLines, 2, 0);
         var g = NewGraphics();
         t.Print(g);
         Assert.Equal(3, t.RowCount);
-        Assert.Equal(g.MeasureString(lines, t.Cell(2, 0).Font).Height, t.RowHeight(2), 2);
+        Assert.Equal(g.MeasureString(ManyLines, t.Cell(2, 0).Font).Height, t.RowHeight(2), 2);
         Assert.Equal(200f, t.ColumnWidth(1));
         Assert.True(t.RowHeight(0) > 0);
     }
