@@ -419,7 +419,7 @@ namespace Print1
         {
             while (rows_.Count < row + 1)
             {
-                TableRow r = AddRow();
+                AddRow();
             }
         }
 

@@ -78,15 +78,15 @@ namespace StaffPrint
             }
             else
             {
-                var gg = WidthPadding * 2 + gr.MeasureString(text_, Style.Font).Width;
+                var widthByWords = WidthPadding * 2 + gr.MeasureString(text_, Style.Font).Width;
                 if (widthPolicy_ == SizePolicy.Autosize)
                 {
-                    W = new FloatEx(gg);
-                    return gg;
+                    W = new FloatEx(widthByWords);
+                    return widthByWords;
                 }
                 else if (widthPolicy_ == SizePolicy.Grow)
                 {
-                    W = new FloatEx(Math.Max(gg, width_));
+                    W = new FloatEx(Math.Max(widthByWords, width_));
                     return W.Value;
                 }
                 else

@@ -306,7 +306,6 @@ namespace StaffReport
         private float GetSize(System.Drawing.Graphics g)
         {
             float w = 0;
-            Style st = this.Style;
             string text = "v";
             w = g.MeasureString(text, Font).Height;
             return w;
@@ -625,7 +624,6 @@ namespace StaffReport
 
             foreach (Cell c in cells_.Values)
             {
-                Style s = this.ColumnStyle(c.Column);
                 float cw = c.MinimumWidth(g);
                 int maximum = 0;
                 float c_width = 0;
@@ -710,11 +708,6 @@ namespace StaffReport
 
             foreach (Cell c in cells_.Values)
             {
-                float w = 0;
-                for (int i = c.Column; i < c.Column + c.ColumnSpan; i++)
-                {
-                    w += this.columnsWidth_[i];
-                }
                 c.Print(g);
 
             }
