@@ -82,7 +82,7 @@ namespace Billing
       Dictionary<string, List<ServiceLineGroup>> providerGroups = groups.GroupBy(x => x.Provider).ToDictionary(x => x.Key, x => x.ToList());
       List<string> providers = new List<string>();
       int rowIndex = grid_.Rows.Add();
-      grid_[1, rowIndex].Value = "Estimated Amount:";
+      grid_[cEnd, rowIndex].Value = "Estimated Amount:";
       foreach (ServiceLineGroup line in groups)
       {
         List<ServiceLineGroup> providerGroup = providerGroups.ContainsKey(line.Provider) ? providerGroups[line.Provider] : null;
@@ -99,7 +99,7 @@ namespace Billing
         }
       }
 
-      foreach (var by in groups.GroupBy(x => { DateTime startDate = x.StartDate; return startDate.AddDays(-(int)x.StartDate.DayOfWeek); }).OrderByDescending(x => x.Key))
+      foreach (var by in groups.GroupBy(x => x.StartDate.AddDays(-(int)x.StartDate.DayOfWeek)).OrderByDescending(x => x.Key))
       {
         rowIndex = grid_.Rows.Add();
         grid_[cStart, rowIndex].Value = by.Key.ToString("MM/dd/yyyy");

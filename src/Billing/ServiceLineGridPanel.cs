@@ -69,7 +69,6 @@ namespace Billing
         {
             grid_ = grid;
 
-            cEligibility = grid.Columns["cEligibility"] as DataGridViewTextBoxColumn;
             cCheck = grid.Columns["cCheck"] as DataGridViewCheckBoxColumn;
             cEligibility = grid.Columns["cEligibility"] as DataGridViewTextBoxColumn;
             cName = grid.Columns["cName"] as DataGridViewTextBoxColumn;
@@ -259,7 +258,7 @@ namespace Billing
         public string SelectedProvider
         {
             get { var p = cobProviderFilter.SelectedItem as string; return p == "" ? null : p; }
-            set { cobProviderFilter.SelectedItem = value == null ? "" : value as object; }
+            set { cobProviderFilter.SelectedItem = value == null ? "" : value; }
         }
 
         void grid__CellMouseDoubleClick(object sender, DataGridViewCellMouseEventArgs e)
@@ -292,7 +291,6 @@ namespace Billing
                 var line = grid_.Rows[e.RowIndex].Tag as ServiceLine;
                 if (line != null)
                 {
-                    PayRate rate = new PayRate() { AmountPerUnit = line.Rate ?? 0, Modifier = line.Mod };
                     RateEdit frm = new RateEdit(line);
                     var result = frm.ShowDialog();
                     if (result == System.Windows.Forms.DialogResult.Abort)
@@ -482,19 +480,19 @@ namespace Billing
                     rects[i] = new RectangleF(r.X + w * i, r.Y, w, r.Height);
                     string msg = drawUnits[i].Text;
                     var isSelected = grid_.Rows[e.RowIndex].Cells[e.ColumnIndex].Selected;
-                    SolidBrush p = new SolidBrush(isSelected ? SystemColors.Highlight : drawUnits[i].BackColor);
-                    SolidBrush p2 = new SolidBrush(isSelected ? SystemColors.HighlightText : drawUnits[i].ForeColor);
-                    g.FillRectangle(p, rects[i]);
+                    SolidBrush backBrush = new SolidBrush(isSelected ? SystemColors.Highlight : drawUnits[i].BackColor);
+                    SolidBrush foreBrush = new SolidBrush(isSelected ? SystemColors.HighlightText : drawUnits[i].ForeColor);
+                    g.FillRectangle(backBrush, rects[i]);
                     Font font = drawUnits[i].Font;
                     if (font == null)
                         font = grid_.Font;
                     SizeF textSize = g.MeasureString(msg, font);
                     float locY = rects[i].Y + (rects[i].Height - textSize.Height) / 2;
                     float locX = rects[i].X + (rects[i].Width - textSize.Width) / 2;
-                    g.DrawString(msg, font, p2,
+                    g.DrawString(msg, font, foreBrush,
                         new RectangleF(locX, locY, textSize.Width, textSize.Height));
-                    p.Dispose();
-                    p2.Dispose();
+                    backBrush.Dispose();
+                    foreBrush.Dispose();
                     if (i > 0)
                     {
                         using (Pen line = new Pen(Brushes.Gray, 0.01f))
@@ -1019,22 +1017,22 @@ namespace Billing
                             continue;
                         }
                         string[] excelHeader = new string[] { "Username", "Password", "ICN", "Amount" };
-                        List<List<string>> raweData = new List<List<string>>();
+                        List<List<string>> rawData = new List<List<string>>();
                         var raDictionary = provider.GroupBy(p => new ServiceLineKey() { Provider = provider.Key, Medicaid = p.Medicaid, Date = p.ServiceDate })
                             .ToDictionary(x => x.Key, x => x.ToList());
                         foreach (var line in raDictionary)
                         {
-                            var datalin = lines.Values.FirstOrDefault(f => f.ServiceDate == line.Key.Date && f.Provider == line.Key.Provider && f.Medicaid == line.Key.Medicaid);
+                            var serviceLine = lines.Values.FirstOrDefault(f => f.ServiceDate == line.Key.Date && f.Provider == line.Key.Provider && f.Medicaid == line.Key.Medicaid);
                             var lastICN = line.Value.OrderBy(x => x.ICN).Last().ICN;
                             List<string> data = new List<string>();
-                            data.Add(raweData.Any() ? "" : cred.Login);
-                            data.Add(raweData.Any() ? "" : cred.Password);
+                            data.Add(rawData.Any() ? "" : cred.Login);
+                            data.Add(rawData.Any() ? "" : cred.Password);
                             data.Add(lastICN.ToString());
-                            data.Add(datalin.ToBill.ToString());
-                            raweData.Add(data);
+                            data.Add(serviceLine.ToBill.ToString());
+                            rawData.Add(data);
                         }
                         string tasksFolder = "adjust-" + Guid.NewGuid().ToString();
-                        var taskCsv = Common.CsvExport.Generate(raweData, ",", excelHeader);
+                        var taskCsv = Common.CsvExport.Generate(rawData, ",", excelHeader);
                         Common.CsvExport.Save("task", taskCsv, false, @"c:\kdcdata\nodetask\" + tasksFolder);
                     }
                 }
