@@ -120,38 +120,38 @@ namespace Print1
                 if (topBorderWidth_ > 0)
                 {
                     using (Pen pen = new Pen(color_, topBorderWidth_))
-                    gr.DrawLine(pen, rf.Left, rf.Top, rf.Right, rf.Top);
+                        gr.DrawLine(pen, rf.Left, rf.Top, rf.Right, rf.Top);
                 }
 
                 if (bottomBorderWidth_ > 0)
                 {
                     using (Pen pen = new Pen(color_, bottomBorderWidth_))
-                    gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Right, rf.Bottom);
+                        gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Right, rf.Bottom);
                 }
 
                 if (rightBorderWidth_ > 0)
                 {
                     using (Pen pen = new Pen(color_, rightBorderWidth_))
-                    gr.DrawLine(pen, rf.Right, rf.Bottom, rf.Right, rf.Top);
+                        gr.DrawLine(pen, rf.Right, rf.Bottom, rf.Right, rf.Top);
                 }
 
                 if (leftBorderWidth_ > 0)
                 {
                     using (Pen pen = new Pen(color_, leftBorderWidth_))
-                    gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Left, rf.Top);
+                        gr.DrawLine(pen, rf.Left, rf.Bottom, rf.Left, rf.Top);
                 }
 
                 if (outerBorderWidth_ > 0)
                 {
                     using (Pen pen = new Pen(color_, outerBorderWidth_))
-                    if (ellipceBorder)
-                    {
-                        gr.DrawEllipse(pen, rf.X, rf.Y, rf.Width, rf.Height);
-                    }
-                    else
-                    {
-                        gr.DrawRectangle(pen, rf.X, rf.Y, rf.Width, rf.Height);
-                    }
+                        if (ellipceBorder)
+                        {
+                            gr.DrawEllipse(pen, rf.X, rf.Y, rf.Width, rf.Height);
+                        }
+                        else
+                        {
+                            gr.DrawRectangle(pen, rf.X, rf.Y, rf.Width, rf.Height);
+                        }
                 }
             }
         }

@@ -123,40 +123,40 @@ namespace StaffPrint
 				if (topBorderWidth_ > 0f)
 				{
 					using (Pen pen = new Pen(color_, topBorderWidth_))
-					gr.DrawLine(pen, r.Left, r.Top, r.Right, r.Top);
+						gr.DrawLine(pen, r.Left, r.Top, r.Right, r.Top);
 				}
 
 				if (bottomBorderWidth_ > 0f)
 				{
 					using (Pen pen = new Pen(color_, bottomBorderWidth_))
-					gr.DrawLine(pen, r.Left, r.Bottom, r.Right, r.Bottom);
+						gr.DrawLine(pen, r.Left, r.Bottom, r.Right, r.Bottom);
 				}
 
 				// vertical lines
 				if (rightBorderWidth_ > 0f)
 				{
 					using (Pen pen = new Pen(color_, rightBorderWidth_))
-					gr.DrawLine(pen, r.Right, r.Bottom, r.Right, r.Top);
+						gr.DrawLine(pen, r.Right, r.Bottom, r.Right, r.Top);
 				}
 
 				if (leftBorderWidth_ > 0f)
 				{
 					using (Pen pen = new Pen(color_, leftBorderWidth_))
-					gr.DrawLine(pen, r.Left, r.Bottom, r.Left, r.Top);
+						gr.DrawLine(pen, r.Left, r.Bottom, r.Left, r.Top);
 				}
 
 				// whole rectangle
 				if (outerBorderWidth_ > 0f)
 				{
 					using (Pen pen = new Pen(color_, outerBorderWidth_))
-					if (ellipceBorder)
-					{
-						gr.DrawEllipse(pen, r.X, r.Y, r.Width, r.Height);
-					}
-					else
-					{
-						gr.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
-					}
+						if (ellipceBorder)
+						{
+							gr.DrawEllipse(pen, r.X, r.Y, r.Width, r.Height);
+						}
+						else
+						{
+							gr.DrawRectangle(pen, r.X, r.Y, r.Width, r.Height);
+						}
 				}
 			}
 		}
